@@ -4,7 +4,7 @@ using System.Security.Principal;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Win32;
-using static ClaudeMigration;
+using static AlraVio.Claude.ClaudeMigration;
 
 namespace AlraVio.Claude;
 
