@@ -12,6 +12,6 @@ stubs/install.sh >/dev/null
 ln -s "$WINEPREFIX/drive_c/windows" "$WINEPREFIX/drive_c/linked"
 # A failing test can leave the runner hanging after its report: the timeout ends it.
 status=0
-timeout 1200 wine out/AlraVio.Claude.Tests/AlraVio.Claude.Tests.exe || status=$?
+timeout 300 wine out/AlraVio.Claude.Tests/AlraVio.Claude.Tests.exe || status=$?
 wineserver -k || true
 exit $status

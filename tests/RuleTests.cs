@@ -41,7 +41,7 @@ public class RuleTests
         var shared = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "AlraVio.org Claude Desktop", Product, "Uninstall " + Product + ".exe");
         foreach (var (command, product) in new[] {
             (uninstaller, Product), ($"\"{uninstaller}\"", Product + " 1.2.4"),
-            ($"\"{Path.Combine(Root, Product, "..", Product, "Uninstall " + Product + ".exe")}\"", Product),
+            ($"\"{Path.Combine(Path.GetDirectoryName(Root)!, ".", "AlraVio.org Claude Desktop", Product, "Uninstall " + Product + ".exe")}\"", Product),
             ($"\"{Path.Combine(Root, "versions", "Uninstall " + Product + ".exe")}\"", Product), ($"\"{shared}\"", Product) })
             Assert.Throws<IOException>(() => ClaudeMigration.ValidatedLegacyFolder(command, product, "1.2.3", Root, false));
     }
