@@ -72,9 +72,9 @@ public class HelperTests
         var sid = WindowsIdentity.GetCurrent().User!.Value;
         var nonce = Guid.NewGuid().ToString("N");
         var session = System.Diagnostics.Process.GetCurrentProcess().SessionId.ToString();
-        foreach (var (owner, value) in new[] { (session, "not-a-nonce"), (session + "7", nonce) })
+        foreach (var (askedSession, askedNonce) in new[] { (session, "not-a-nonce"), (session + "7", nonce) })
         {
-            var refused = Start(Helper, "", "--retire-machine-legacy", sid, owner, value);
+            var refused = Start(Helper, "", "--retire-machine-legacy", sid, askedSession, askedNonce);
             Assert.Equal((1, "Approved legacy cleanup failed: An approved Windows update is required."), (refused.Code, refused.Error));
         }
         var approved = Start(Helper, "", "--retire-machine-legacy", sid, session, nonce);
