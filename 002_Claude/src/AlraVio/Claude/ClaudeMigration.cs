@@ -40,11 +40,12 @@ public static class ClaudeMigration
            !path.Equals(Path.GetFullPath(path),StringComparison.OrdinalIgnoreCase))
             throw new IOException("The uninstall registration of "+product+" cannot be trusted.");
         var folder=Path.GetDirectoryName(path)!;
-        var versions=Path.Combine(Path.GetFullPath(root),"versions");
+        var current=Path.GetFullPath(root).TrimEnd('\\');
+        var versions=Path.Combine(current,"versions");
         // Only a folder directly in a shared "AlraVio.org Claude Desktop" parent qualifies, and
         // never the current install or one of its versions.
         if(Path.GetFileName(Path.GetDirectoryName(folder))!="AlraVio.org Claude Desktop"||
-           folder.Equals(Path.GetFullPath(root).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase)||
+           folder.Equals(current,StringComparison.OrdinalIgnoreCase)||
            folder.Equals(versions,StringComparison.OrdinalIgnoreCase)||
            folder.StartsWith(versions+"\\",StringComparison.OrdinalIgnoreCase)||
            !allowProgramFiles&&LegacyInstallations.InProgramFiles(folder))
