@@ -40,7 +40,8 @@ static class Programs
         return (process.ExitCode, output.Result, error.Result);
     }
 
-    public static string HostStarts => File.Exists(Path.Combine(HostFolder, "host-starts.txt")) ? File.ReadAllText(Path.Combine(HostFolder, "host-starts.txt")) : "";
+    static readonly string HostLog = Path.Combine(HostFolder, "host-starts.txt");
+    public static string HostStarts => File.Exists(HostLog) ? File.ReadAllText(HostLog) : "";
 
     /// Waits up to a minute for the host stand-in to record a start with exactly these arguments.
     public static bool HostStarted(params string[] args)

@@ -20,8 +20,8 @@ public static class ClaudeMigration
     }
 
     /// Retires the old v1 installations; warnings are reported and do not stop the launch.
-    public static async Task RunAsync(string root,string version)=>
-        await LegacyInstallations.RetireAsync(root,version,new HashSet<string>(StringComparer.OrdinalIgnoreCase),
+    public static Task RunAsync(string root,string version)=>
+        LegacyInstallations.RetireAsync(root,version,new HashSet<string>(StringComparer.OrdinalIgnoreCase),
             warning=>Console.Error.WriteLine(warning));
 
     /// <summary>
