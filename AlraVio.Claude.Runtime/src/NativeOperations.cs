@@ -117,11 +117,11 @@ public static class NativeOperations
             }
             if (!create) throw new CryptographicException();
             byte[] key = RandomNumberGenerator.GetBytes(32);
-            var box = state["os_crypt"] as JsonObject ?? new JsonObject();
+            var osCrypt = state["os_crypt"] as JsonObject ?? new JsonObject();
             // A freshly created os_crypt object has no parent and must be attached, or the new key
             // would never reach the file.
-            if (box.Parent == null) state["os_crypt"] = box;
-            box["encrypted_key"] = Convert.ToBase64String("DPAPI"u8.ToArray().Concat(ProtectedData.Protect(key, null, DataProtectionScope.CurrentUser)).ToArray());
+            if (osCrypt.Parent == null) state["os_crypt"] = osCrypt;
+            osCrypt["encrypted_key"] = Convert.ToBase64String("DPAPI"u8.ToArray().Concat(ProtectedData.Protect(key, null, DataProtectionScope.CurrentUser)).ToArray());
             Directory.CreateDirectory(Profile);
             // Writing to a side file and then moving over the original keeps a partly written
             // "Local State" from replacing a good one.

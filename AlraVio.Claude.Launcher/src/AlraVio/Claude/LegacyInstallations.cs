@@ -47,10 +47,10 @@ public static class LegacyInstallations
         var found=new List<Installation>();
         foreach(var hive in new[]{RegistryHive.CurrentUser,RegistryHive.LocalMachine})
         foreach(var view in new[]{RegistryView.Registry64,RegistryView.Registry32})
-        using(var root64=OpenHive(hive,view,ownerSid))
+        using(var baseKey=OpenHive(hive,view,ownerSid))
         {
             var prefix=ownerSid!=null&&hive==RegistryHive.CurrentUser?ownerSid+"\\":"";
-            using var uninstall=root64.OpenSubKey(prefix+Uninstall);
+            using var uninstall=baseKey.OpenSubKey(prefix+Uninstall);
             if(uninstall==null)continue;
             var names=uninstall.GetSubKeyNames();
             // Refuses very large inventories rather than validating an unbounded number of
@@ -69,8 +69,8 @@ public static class LegacyInstallations
                 var folder=ClaudeMigration.ValidatedLegacyFolder(command,product,version,root,true);
                 // Keeps only the "Claude Desktop Windows v1.x.y" part of the display name, which
                 // is the executable's base name.
-                var prefix2=Regex.Match(product,"^Claude Desktop Windows v1\\.\\d+\\.\\d+(?:-alpha\\.\\d+)?").Value;
-                found.Add(new Installation(hive,view,Uninstall+"\\"+name,folder,version,prefix2,command));
+                var baseName=Regex.Match(product,"^Claude Desktop Windows v1\\.\\d+\\.\\d+(?:-alpha\\.\\d+)?").Value;
+                found.Add(new Installation(hive,view,Uninstall+"\\"+name,folder,version,baseName,command));
             }
         }
         return found;
