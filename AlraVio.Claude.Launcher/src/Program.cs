@@ -48,7 +48,7 @@ internal class Program
             await ClaudeMigration.RestoreRetiredHostAsync(root, version);
             // The link check follows the retired-host restore, so it inspects the folder as it
             // stands just before the host starts.
-            if (new System.IO.DirectoryInfo(folder).Attributes.HasFlag(FileAttributes.ReparsePoint))
+            if (new DirectoryInfo(folder).Attributes.HasFlag(FileAttributes.ReparsePoint))
                 throw new InvalidDataException("The application folder must not be a link.");
             string host = Path.Combine(folder, "AlraVio.Claude.exe");
             var start = new ProcessStartInfo(host) { UseShellExecute = false, WorkingDirectory = folder };

@@ -3,6 +3,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using static AlraVio.Claude.ClaudeMigration;
 
@@ -35,10 +36,10 @@ public static class OwnerShortcutHandoff
             security.AddAccessRule(new RegistryAccessRule(new SecurityIdentifier(sid), RegistryRights.FullControl, InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
         // With no owner given, the container key grants read to BUILTIN\Users. This lets the
         // ordinary user open the authority in Consume.
-        var trusted = new SecurityIdentifier(ownerSid ?? "S-1-5-32-545");
+        var reader = new SecurityIdentifier(ownerSid ?? "S-1-5-32-545");
         // Registry handles are capabilities. Never grant write, parent-creation, recursive deletion, or ownership
         // changes to a local account: those could replace the authenticated nonce before it is retired.
-        security.AddAccessRule(new RegistryAccessRule(trusted, RegistryRights.ExecuteKey,
+        security.AddAccessRule(new RegistryAccessRule(reader, RegistryRights.ExecuteKey,
             InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
         return security;
     }
@@ -108,7 +109,7 @@ public static class OwnerShortcutHandoff
         var profilePath = Environment.ExpandEnvironmentVariables(profile?.GetValue("ProfileImagePath") as string ?? "");
         // The profile path must be an absolute drive-letter path, such as C:\Users\x. UNC and
         // relative paths are rejected.
-        if (!global::System.Text.RegularExpressions.Regex.IsMatch(profilePath, @"^[A-Za-z]:\\") || !Path.IsPathFullyQualified(profilePath))
+        if (!Regex.IsMatch(profilePath, @"^[A-Za-z]:\\") || !Path.IsPathFullyQualified(profilePath))
             throw new IOException("The original Windows profile is invalid.");
         var path = Path.Combine(profilePath, "AppData", "Local", "Programs", "AlraVio.org Claude Desktop");
         AssertNotLinked(path);
@@ -131,11 +132,11 @@ public static class OwnerShortcutHandoff
             var exe = image.Executable;
             // Any colon after the drive letter is rejected, and the path must already be in its
             // full form. A path like C:\a\..\b fails.
-            if (string.IsNullOrWhiteSpace(exe) || !global::System.Text.RegularExpressions.Regex.IsMatch(exe, @"^[A-Za-z]:\\")
+            if (string.IsNullOrWhiteSpace(exe) || !Regex.IsMatch(exe, @"^[A-Za-z]:\\")
                 || exe.IndexOf(':', 2) >= 0 || !exe.Equals(Path.GetFullPath(exe), StringComparison.OrdinalIgnoreCase)
-                || !global::System.Text.RegularExpressions.Regex.IsMatch(image.Product ?? "", @"^Claude Desktop Windows v1\.\d+\.\d+(?:-alpha\.\d+)?$")
+                || !Regex.IsMatch(image.Product ?? "", @"^Claude Desktop Windows v1\.\d+\.\d+(?:-alpha\.\d+)?$")
                 || Path.GetFileName(exe) != image.Product + ".exe"
-                || !global::System.Text.RegularExpressions.Regex.IsMatch(image.Sha256 ?? "", "^[a-f0-9]{64}$")
+                || !Regex.IsMatch(image.Sha256 ?? "", "^[a-f0-9]{64}$")
                 || !LegacyInstallations.InProgramFiles(Path.GetDirectoryName(exe)))
                 throw new IOException("The shortcut handoff contains an unverified product path.");
             AssertNotLinked(exe);
@@ -244,25 +245,25 @@ public static class OwnerShortcutHandoff
             throw new IOException("The shortcut handoff record is invalid.");
         var receipt = JsonSerializer.Deserialize<Receipt>(json) ?? throw new IOException("The shortcut handoff record is invalid.");
         var roots = Validate(receipt, nonce, sid, session, Version, DateTimeOffset.UtcNow);
-        var target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlraVio.org", "ClaudeDesktop", "updates");
-        AssertNotLinked(target); Directory.CreateDirectory(target);
-        var receiptPath = Path.Combine(target, $"owner-shortcut-handoff-{nonce}.json");
+        var updates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlraVio.org", "ClaudeDesktop", "updates");
+        AssertNotLinked(updates); Directory.CreateDirectory(updates);
+        var receiptPath = Path.Combine(updates, $"owner-shortcut-handoff-{nonce}.json");
         AssertNotLinked(receiptPath);
         // The local record makes consumption one-shot per user. The CreateNew mode below also
         // fails if another run wrote the record first.
         if (File.Exists(receiptPath))
             throw new IOException("This shortcut handoff was already consumed.");
         var warnings = new List<string>();
-        var productRoots = receipt.Images.Select(image => image.Executable).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var dynamicRepaired = ClaudeShortcuts.Repair(folder, roots, warnings.Add, productRoots);
+        var legacyImages = receipt.Images.Select(image => image.Executable).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var linksRepaired = ClaudeShortcuts.Repair(folder, roots, warnings.Add, legacyImages);
         LegacyInstallations.MigrateStartup(RegistryHive.CurrentUser, roots,
-            Path.Combine(folder, "AlraVio.Claude.Launcher.exe"), productRoots);
+            Path.Combine(folder, "AlraVio.Claude.Launcher.exe"), legacyImages);
         // The throw happens before the record is written, so a failed repair can be retried while
         // the receipt is still fresh.
         if (warnings.Count != 0)
             throw new IOException("An owned app shortcut could not be safely repaired.");
         using var stream = new FileStream(receiptPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 4096, FileOptions.WriteThrough);
-        JsonSerializer.Serialize(stream, new { Nonce = nonce, OwnerSid = sid, Session = session, Version, State = "owner_links_repaired", ReceiptObserved = receipt.Images.Length, StaleLinksRepaired = dynamicRepaired, Consumed = DateTimeOffset.UtcNow });
+        JsonSerializer.Serialize(stream, new { Nonce = nonce, OwnerSid = sid, Session = session, Version, State = "owner_links_repaired", ReceiptObserved = receipt.Images.Length, StaleLinksRepaired = linksRepaired, Consumed = DateTimeOffset.UtcNow });
         // Flushing to disk makes the record durable before the method returns.
         stream.Flush(true);
     }
