@@ -10,8 +10,8 @@ public static class ClaudeShortcuts
         folders.Select(Environment.GetFolderPath).Where(Directory.Exists)
             .SelectMany(f=>Directory.EnumerateFiles(f,"*.lnk",SearchOption.AllDirectories)).ToArray();
 
-    /// An old link targets an old executable that sits directly in one of the roots.
-    static bool IsLegacy(string target,IEnumerable<string> roots)=>
+    /// An old link or startup value targets an old executable that sits directly in one of the roots.
+    internal static bool IsLegacy(string target,IEnumerable<string> roots)=>
         roots.Any(r=>string.Equals(r,Path.GetDirectoryName(target),StringComparison.OrdinalIgnoreCase))&&
         Regex.IsMatch(Path.GetFileName(target),"^Claude Desktop Windows v1\\.\\d+\\.\\d+(?:-alpha\\.\\d+)?\\.exe$");
 

@@ -212,8 +212,7 @@ public static class LegacyInstallations
                 var target=path.Groups[1].Value;
                 // Only values whose quoted executable sits directly in a known root folder are
                 // touched; arguments after the quote are ignored.
-                if(!roots.Any(r=>string.Equals(r,Path.GetDirectoryName(target),StringComparison.OrdinalIgnoreCase)))continue;
-                if(!Regex.IsMatch(Path.GetFileName(target),"^Claude Desktop Windows v1\\.\\d+\\.\\d+(?:-alpha\\.\\d+)?\\.exe$"))continue;
+                if(!ClaudeShortcuts.IsLegacy(target,roots))continue;
                 if(exactLegacyImages!=null&&!exactLegacyImages.Contains(target))continue;
                 // With no launcher the entry is deleted; otherwise it is pointed at the new
                 // launcher in background mode.
